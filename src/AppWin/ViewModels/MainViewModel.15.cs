@@ -184,11 +184,11 @@ public partial class MainViewModel : ObservableObject
             var currentTableId = IsEditingOrder ? (EditingOrder?.table_id ?? OrderFormTableId) : null;
             var allowSelected = IsEditingOrder && currentTableId.HasValue;
 
-            // Keeps dormant tables that no other active order occupies. The order being edited is
+            // Keeps active tables that no other active order occupies. The order being edited is
             // excluded from that lookup through currentOrderId, and the list is sorted by name,
             // ignoring case.
             var baseTableList = allTables
-                .Where(t => LooksLikeDormantTable(t))
+                .Where(t => IsTableActive(t))
                 .Where(t => !activeTableIds.Contains(t.table_id))
                 .OrderBy(t => t.name ?? string.Empty, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();

@@ -451,11 +451,11 @@ public partial class MainViewModel : ObservableObject
             DateTime? end = EndDate?.Date.AddDays(1).AddTicks(-1);
 
             // Dates go out as UTC round-trip ("o") strings; blank status, payment and code filters
-            // are sent as null and the code is trimmed; tableId is always 0 here.
+            // are sent as null and the code is trimmed; tableId is the table filter's id, 0 for all.
             var filter = new OrderFilter
             {
                 branchId = SelectedBranch?.branch_id ?? 0,
-                tableId = 0,
+                tableId = SelectedTable?.table_id ?? 0,
                 startDate = start?.ToUniversalTime().ToString("o"),
                 endDate = end?.ToUniversalTime().ToString("o"),
                 status = string.IsNullOrWhiteSpace(OrderStatusFilter) ? null : OrderStatusFilter,

@@ -19,7 +19,6 @@ using System.Windows.Xps.Packaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using AppWin.Services;
 using AppWin.Models;
-using AppWin.Models.PayQr;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Printing;
@@ -480,7 +479,7 @@ namespace AppWin.ViewModels
                     // Bank transfer also opens the proof picker with upload required; cancelling
                     // it aborts, and its result decides whether the yes/no confirmation below is
                     // still shown.
-                    var transferResult = await ShowTransferProofPickerAsync(requireUpload: true);
+                    var transferResult = await ShowTransferProofPickerAsync(forPayment: true);
                     if (transferResult.Cancelled)
                         return;
 
@@ -550,8 +549,7 @@ namespace AppWin.ViewModels
                 ("other", "Khác")
             };
             // Cash is preselected, so confirming without clicking a card returns "cash".
-            var selectedMethod = methods[0].Item1;
-            var cardBorders = new List<Border>();
+            var picker = new PaymentMethodPicker { selectedMethod = methods[0].Item1 };
             var methodGrid = new UniformGrid
             {
                 Columns = 2,
@@ -559,13 +557,11 @@ namespace AppWin.ViewModels
                 Margin = new Thickness(0, 16, 0, 0)
             };
 
-            // Every card shares cardBorders and reads and writes the captured selectedMethod, so
-            // clicking a card changes the value this method returns.
-            Border CreateMethodCard((string value, string label) item) =>
-                CreateChoiceCard(item.label, () => selectedMethod, value => selectedMethod = value, item.value, cardBorders);
+            // Every card is registered with the picker, and clicking one sets the picker's
+            // selectedMethod, which is the value this method returns.
             foreach (var method in methods)
             {
-                var card = CreateMethodCard(method);
+                var card = picker.CreateCard(method);
                 card.Margin = new Thickness(0, 0, 12, 12);
                 methodGrid.Children.Add(card);
             }
@@ -688,15 +684,15 @@ namespace AppWin.ViewModels
 
             // Cancel is also the IsCancel button and OK the IsDefault button, so Esc and Enter end
             // the dialog the same way as the clicks.
-            cancelButton.Click += (_, _) => { dialog.DialogResult = false; dialog.Close(); };
-            okButton.Click += (_, _) => { dialog.DialogResult = true; dialog.Close(); };
-            // Called after the buttons are wired, with the same accessors given to the cards, so
-            // the selection logic works on the shared selectedMethod.
-            SetupChoiceSelection(cardBorders, () => selectedMethod, value => selectedMethod = value);
+            picker.dialog = dialog;
+            cancelButton.Click += picker.OnCancelClick;
+            okButton.Click += picker.OnConfirmClick;
+            // Styles every card once, so the preselected method shows as chosen.
+            picker.RefreshCardStyles();
 
             // ShowDialog blocks until a button or Esc closes the window; any result other than
             // true returns null.
-            return dialog.ShowDialog() == true ? selectedMethod : null;
+            return dialog.ShowDialog() == true ? picker.selectedMethod : null;
         }
     }
 }

@@ -1,18 +1,19 @@
 /*
  * Runs an order's bank-transfer photo dialog and prints its invoice and kitchen ticket.
- * ShowTransferProofPickerAsync builds a modal window in code; its local handlers share
- * pendingFilePath, dialogResult and suppressNextPreviewClick, and the method returns dialogResult
- * once the window closes. In payment mode a picked file is only previewed and handed back to the
- * caller. In management mode the handlers delete or replace the stored photo through _api
- * themselves. PrintOrder and PrintKitchen both go through PrintDocumentToPrinter, which finds a
+ * ShowTransferProofPickerAsync builds a modal window in code and wires its controls to a
+ * TransferProofDialogState, whose handlers share pendingFilePath, dialogResult and
+ * suppressNextPreviewClick; the method returns dialogResult once the window closes. In payment
+ * mode a picked file is uploaded on confirm and handed back to the caller as a payload. In
+ * management mode the handlers delete or replace the stored photo through _api themselves.
+ * PrintOrder and PrintKitchen both go through PrintDocumentToPrinter, which finds a
  * local print queue by name and prints a FlowDocument built at that printer's printable width; the
  * invoice is laid out by BuildOrderDocument and its row and cell helpers.
  */
 using AppWin.Models;
 using AppWin.Services;
-using AppWin.Utils;
 using CommunityToolkit.Mvvm.ComponentModel;
 using QRCoder;
+using System.IO;
 using System.Printing;
 using System.Windows;
 using System.Windows.Controls;
@@ -24,40 +25,35 @@ using Image = System.Windows.Controls.Image;
 using Line = System.Windows.Shapes.Line;
 using Orientation = System.Windows.Controls.Orientation;
 using Panel = System.Windows.Controls.Panel;
+using Table = System.Windows.Documents.Table;
 
 namespace AppWin.ViewModels
 {
     public partial class MainViewModel : ObservableObject
     {
         /// <summary>
-        /// Outcome handed back by ShowTransferProofPickerAsync. Only the instance created before
-        /// the dialog opens has Cancelled set; each later replacement leaves Cancelled false and
-        /// sets Deleted, FilePath or neither.
+        /// Outcome handed back by ShowTransferProofPickerAsync. Cancelled is set when the dialog is
+        /// closed without confirming. On a confirmed payment, Payload carries the uploaded proof,
+        /// or is null when the user chose to go ahead without one, in which case RequireConfirm
+        /// asks the caller to confirm the payment once more.
         /// </summary>
         private sealed class TransferProofDialogResult
         {
             public bool Cancelled { get; set; }
-            public bool Deleted { get; set; }
-            public string FilePath { get; set; }
+            public bool RequireConfirm { get; set; }
+            public OrderTransferProofPayload? Payload { get; set; }
         }
 
         /// <summary>
-        /// forPayment true is the payment flow: the choose button is visible, picking a file only
-        /// previews it, and the action button ("Bỏ qua") closes with the chosen path or with an
-        /// empty result. forPayment false is the management flow: the choose button is hidden, the
-        /// action button is disabled, and clearing or replacing talks to _api at once. All state
-        /// lives in locals captured by the handlers, and the result is read only after ShowDialog
-        /// returns.
+        /// forPayment true is the payment flow: a picked photo is uploaded when the action button
+        /// confirms, and the result carries its payload for the status change. forPayment false is
+        /// the management flow: the stored photo is shown, and the clear and action buttons delete
+        /// or replace it on the server at once. The controls are wired to a
+        /// TransferProofDialogState, which holds the dialog's state and handlers; its result is
+        /// read after ShowDialog returns.
         /// </summary>
         private async Task<TransferProofDialogResult> ShowTransferProofPickerAsync(bool forPayment)
         {
-            // Local path picked in this dialog. Cleared by the ✕ handler and when the picked image
-            // cannot be opened.
-            string pendingFilePath = null;
-            var dialogResult = new TransferProofDialogResult { Cancelled = true };
-            // After a clear or a successful pick, the next left-button release on the preview is
-            // swallowed instead of opening the delete/replace menu.
-            var suppressNextPreviewClick = false;
             // Owner is the main window when an Application exists. CenterOwner places the dialog
             // over that window and makes it modal to it.
             var dialog = new Window
@@ -90,7 +86,7 @@ namespace AppWin.ViewModels
                 Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139))
             };
 
-            // Hand cursor because a click on the preview opens the delete/replace menu.
+            // Hand cursor because a click on the preview opens the photo at full size.
             var previewImage = new Image
             {
                 Stretch = Stretch.Uniform,
@@ -106,8 +102,7 @@ namespace AppWin.ViewModels
                 Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139))
             };
 
-            // Starts collapsed and becomes visible only through SetPreview, when a stored image is
-            // shown.
+            // Starts collapsed; UpdatePreview shows it whenever an image is shown.
             var clearButton = new Button
             {
                 Content = "✕",
@@ -147,46 +142,8 @@ namespace AppWin.ViewModels
                 }
             };
 
-            // hasImage switches between image and placeholder. pendingNew marks a local file that
-            // is not yet stored and hides the ✕. For a payment pick, (bitmap, true, true) shows
-            // the image without ✕; for an image from the server, (bitmap, true, false) shows it
-            // with ✕.
-            void SetPreview(BitmapImage bitmap, bool hasImage, bool pendingNew)
-            {
-                if (previewImage == null
-                    || emptyText == null
-                    || clearButton == null
-                    || dialog == null)
-                    return;
-
-                previewImage.Source = bitmap;
-                emptyText.Visibility = hasImage ? Visibility.Collapsed : Visibility.Visible;
-                clearButton.Visibility = hasImage && !pendingNew ? Visibility.Visible : Visibility.Collapsed;
-            }
-
-            // Returns null without a network call when the order snapshot has no transfer_proof.
-            // Any exception from the fetch is written to debug output and turned into null, so the
-            // dialog still opens.
-            async Task<BitmapImage> LoadCurrentProofAsync()
-            {
-                if (string.IsNullOrWhiteSpace(EditingOrder?.snapshot?.transfer_proof))
-                    return null;
-
-                try
-                {
-                    var proof = await _api.GetOrderTransferProofAsync(EditingOrder.order_id, EditingOrder.branch_id);
-                    // A response without image data gives null, the same as no proof.
-                    return proof.HasImage ? proof.ToBitmapImage() : null;
-                }
-                catch (Exception ex)
-                {
-                    System.Diagnostics.Debug.WriteLine($"[TransferProof] Load current failed: {ex.Message}");
-                    return null;
-                }
-            }
-
-            // Visible only in payment mode. In management mode its Click is reached only when the
-            // menu's replace button raises it.
+            // UpdatePreview shows it in both modes; its label tells whether a photo is already
+            // there.
             var chooseFileButton = new Button
             {
                 Content = "Chọn ảnh",
@@ -195,8 +152,7 @@ namespace AppWin.ViewModels
                 BorderBrush = new SolidColorBrush(Color.FromRgb(147, 197, 253)),
                 Foreground = new SolidColorBrush(Color.FromRgb(29, 78, 216)),
                 Padding = new Thickness(14, 7, 14, 7),
-                MinWidth = 110,
-                Visibility = forPayment ? Visibility.Visible : Visibility.Collapsed
+                MinWidth = 110
             };
 
             var secondaryButton = new Button
@@ -207,8 +163,9 @@ namespace AppWin.ViewModels
                 MinWidth = 110
             };
 
-            // Enabled only in payment mode, where it reads "Bỏ qua" and lets the order go ahead
-            // with or without a photo.
+            // UpdatePreview sets its label and state: in payment mode it confirms with the picked
+            // photo or skips it; in management mode it replaces the stored photo once a new one is
+            // picked.
             var actionButton = new Button
             {
                 Content = forPayment ? "Bỏ qua" : "Thay thế",
@@ -221,237 +178,23 @@ namespace AppWin.ViewModels
                 IsEnabled = forPayment
             };
 
-            // Two paths. If the order has a stored proof, the local snapshot is cleared, deletion
-            // is sent in the background and the dialog closes with Deleted. Otherwise only the
-            // preview and the pending path are cleared, and the dialog stays open.
-            clearButton.Click += (_, _) =>
+            var state = new TransferProofDialogState
             {
-                pendingFilePath = null;
-
-                var currentProof = EditingOrder?.snapshot?.transfer_proof;
-
-                if (HasOrderTransferProof
-                    && !string.IsNullOrWhiteSpace(currentProof)
-                    && EditingOrder != null)
-                {
-                    // Cleared before the server call finishes, so locally the order shows no proof
-                    // even if the background deletion later fails.
-                    EditingOrder.snapshot.transfer_proof = null;
-
-                    // Not awaited; the dialog closes at once. The task reads EditingOrder again
-                    // when it runs, and any failure only reaches debug output.
-                    _ = Task.Run(async () =>
-                    {
-                        try
-                        {
-                            await _api.DeleteOrderTransferProofAsync(EditingOrder.order_id, EditingOrder.branch_id);
-                        }
-                        catch (Exception ex)
-                        {
-                            System.Diagnostics.Debug.WriteLine($"Xóa ảnh thất bại: {ex.Message}");
-                        }
-                    });
-                    dialogResult = new TransferProofDialogResult { Deleted = true };
-
-                    // Setting DialogResult on a window shown with ShowDialog closes it and ends
-                    // the ShowDialog call at the bottom of this method.
-                    if (dialog != null)
-                        dialog.DialogResult = true;
-                    return;
-                }
-
-                // Nothing on the server changes on this path; it only drops a picked file from the
-                // preview.
-                SetPreview(null, false, false);
-                suppressNextPreviewClick = true;
-            };    
-
-            // Opens a small modal menu, owned by the picker, offering delete or replace for the
-            // shown photo. Skipped once when suppressNextPreviewClick is set.
-            previewImage.MouseLeftButtonUp += (_, _) =>
-            {
-                if (suppressNextPreviewClick)
-                {
-                    suppressNextPreviewClick = false;
-                    return;
-                }
-
-                // Owned by the picker window, so it centres on the picker and blocks it until it
-                // closes.
-                var operationDialog = new Window
-                    {
-                        Title = forPayment ? "Ảnh chuyển khoản" : "Hình chuyển khoản",
-                        Width = 380,
-                        Height = 300,
-                        Owner = dialog,
-                        WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                        ResizeMode = ResizeMode.NoResize,
-                        Background = Brushes.White
-                    };
-
-                    var deleteButton = new Button
-                    {
-                        Content = "Xóa ảnh",
-                        Width = 230,
-                        Height = 42,
-                        Background = new SolidColorBrush(Color.FromRgb(254, 242, 242)),
-                        BorderBrush = new SolidColorBrush(Color.FromRgb(220, 38, 38)),
-                        Foreground = new SolidColorBrush(Color.FromRgb(185, 28, 28)),
-                        FontWeight = FontWeights.SemiBold,
-                        FontSize = 15,
-                        Cursor = System.Windows.Input.Cursors.Hand
-                    };
-
-                    var replaceButton = new Button
-                    {
-                        Content = "Thay ảnh",
-                        Width = 230,
-                        Height = 42,
-                        Background = new SolidColorBrush(Color.FromRgb(239, 246, 255)),
-                        BorderBrush = new SolidColorBrush(Color.FromRgb(147, 197, 253)),
-                        Foreground = new SolidColorBrush(Color.FromRgb(29, 78, 216)),
-                        FontWeight = FontWeights.SemiBold,
-                        FontSize = 15,
-                        Cursor = System.Windows.Input.Cursors.Hand
-                    };
-
-                    // The menu closes first, then the ✕ handler runs through a raised Click event.
-                    // Deleting therefore follows the same rules as the ✕, including closing the
-                    // picker when a stored proof is removed.
-                    deleteButton.Click += (_, _) =>
-                    {
-                        operationDialog.DialogResult = true;
-                        // RaiseEvent with ButtonBase.ClickEvent runs the Click handlers directly,
-                        // whatever the button's visibility.
-                        clearButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-                    };
-
-                    // The menu closes, then the choose handler runs through a raised Click event.
-                    // This reaches the file picker in management mode even though that button is
-                    // collapsed.
-                    replaceButton.Click += (_, _) =>
-                    {
-                        operationDialog.DialogResult = false;
-                        chooseFileButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-                    };
-
-                    var operationPanel = new StackPanel
-                    {
-                        Margin = new Thickness(24),
-                        HorizontalAlignment = HorizontalAlignment.Center,
-                        VerticalAlignment = VerticalAlignment.Center
-                    };
-
-                    operationPanel.Children.Add(deleteButton);
-
-                    var replaceMargin = new Thickness(0, 14, 0, 0);
-                    replaceButton.Margin = replaceMargin;
-                    operationPanel.Children.Add(replaceButton);
-
-                    operationDialog.Content = operationPanel;
-                    // Blocks until a menu button sets DialogResult or the user closes the menu
-                    // window.
-                    operationDialog.ShowDialog();
-                };
-
-            // Async handler. A cancelled file dialog changes nothing. Otherwise the path is
-            // recorded, and payment mode only previews the file. Management mode uploads it at
-            // once. On success it shows the server's image and stores the returned transfer_proof
-            // in the snapshot. Any upload failure falls back to a local preview marked pending,
-            // with the ✕ hidden.
-            chooseFileButton.Click += async (_, _) =>
-            {
-                var picker = new Microsoft.Win32.OpenFileDialog
-                {
-                    Title = forPayment ? "Chọn ảnh chuyển khoản" : "Chọn hình chuyển khoản",
-                    Filter = "Image files (*.jpg;*.jpeg;*.png;*.webp)|*.jpg;*.jpeg;*.png;*.webp"
-                };
-
-                // OpenFileDialog.ShowDialog returns a nullable bool; only true means a file was
-                // chosen.
-                if (picker.ShowDialog() != true)
-                    return;
-
-                pendingFilePath = picker.FileName;
-                dialogResult = new TransferProofDialogResult { FilePath = pendingFilePath };
-
-                try
-                {
-                    if (forPayment)
-                    {
-                        // Payment mode stores nothing here; the caller receives the path through
-                        // dialogResult.
-                        SetPreview(CreateBitmapImage(pendingFilePath), true, true);
-                    }
-                    else
-                    {
-                        try
-                        {
-                            // Sends the picked file to the server right away, replacing the
-                            // order's stored proof.
-                            var replaced = await _api.ReplaceOrderTransferProofAsync(
-                                EditingOrder.order_id,
-                                pendingFilePath,
-                                EditingOrder.branch_id);
-                            var bitmap = replaced.ToBitmapImage();
-                            // pendingNew is false, so the ✕ appears for an image that is now
-                            // stored on the server.
-                            SetPreview(bitmap, bitmap != null, false);
-                            // Keeps the snapshot in step with the server, so a later ✕ in this
-                            // dialog finds a stored proof and deletes it on the server.
-                            if (EditingOrder != null && EditingOrder.snapshot != null)
-                                EditingOrder.snapshot.transfer_proof = replaced.transfer_proof;
-                        }
-                        catch
-                        {
-                            // The upload error is not reported. If building this local preview
-                            // throws, the outer catch handles it.
-                            SetPreview(CreateBitmapImage(pendingFilePath), true, true);
-                        }
-                    }
-
-                    // Reached only when a preview was built without throwing.
-                    suppressNextPreviewClick = true;
-                }
-                catch (Exception ex)
-                {
-                    // The picked file could not be opened as an image, so it is dropped as pending
-                    // and the reason is shown.
-                    pendingFilePath = null;
-                    ShowToast($"Không thể mở ảnh: {ex.Message}", true);
-                }
+                owner = this,
+                previewImage = previewImage,
+                emptyText = emptyText,
+                clearButton = clearButton,
+                chooseFileButton = chooseFileButton,
+                forPayment = forPayment,
+                actionButton = actionButton,
+                dialog = dialog,
+                dialogResult = new TransferProofDialogResult { Cancelled = true }
             };
-
-            // Closes with DialogResult false and leaves dialogResult as the handlers last set it.
-            secondaryButton.Click += (_, _) =>
-            {
-                dialog.DialogResult = false;
-            };
-
-            // In payment mode both branches close with DialogResult true. A non-empty path hands
-            // the picked file to the caller; otherwise the result carries no path, which means go
-            // ahead without a photo.
-            actionButton.Click += (_, _) =>
-            {
-                if (!forPayment)
-                {
-                    dialog.DialogResult = false;
-                    return;
-                }
-
-                if (!string.IsNullOrWhiteSpace(pendingFilePath))
-                {
-                    dialogResult = new TransferProofDialogResult { FilePath = pendingFilePath };
-                    dialog.DialogResult = true;
-                }
-                else
-                {
-                    // Cancelled, Deleted and FilePath are all left at their defaults: false, false
-                    // and null.
-                    dialogResult = new TransferProofDialogResult();
-                    dialog.DialogResult = true;
-                }
-            };
+            clearButton.Click += state.OnClearClick;
+            previewImage.MouseLeftButtonUp += state.OnPreviewMouseUp;
+            chooseFileButton.Click += state.OnChooseFileClick;
+            secondaryButton.Click += state.OnCancelClick;
+            actionButton.Click += state.OnActionClick;
 
             // Vertical layout: title, subtitle, framed preview, a row holding the choose button,
             // then a right-aligned row with back/close, a spacer and the action button.
@@ -485,25 +228,42 @@ namespace AppWin.ViewModels
             content.Children.Add(closeRow);
 
             // Management mode with a stored proof loads it before the window is shown, so the
-            // window appears only after the download ends, with the ✕ available. Every other case
-            // opens on the placeholder.
+            // window appears only after the download ends. Every other case opens on the
+            // placeholder.
             if (!forPayment && HasOrderTransferProof)
             {
-                var existingProof = await LoadCurrentProofAsync();
-                SetPreview(existingProof, true, false);
+                state.UpdatePreview(await state.LoadUploadedProofAsync(), true, false);
             }
             else
             {
-                SetPreview(null, false, false);
+                state.UpdatePreview(null, false, false);
             }
 
             dialog.Content = content;
-            // Blocks until a handler sets DialogResult or the window is closed; the handlers have
-            // updated dialogResult by then.
+            // Blocks until a handler sets DialogResult or the window is closed; a window closed
+            // any other way keeps the cancelled result set above.
             dialog.ShowDialog();
 
-            return dialogResult;
+            return state.dialogResult ?? new TransferProofDialogResult { Cancelled = true };
         }
+
+        /// <summary>
+        /// Decodes image bytes into a frozen bitmap, as BuildQrImageFromPayload does: OnLoad reads
+        /// the whole stream in EndInit, so the stream can be disposed at once.
+        /// </summary>
+        private static BitmapImage LoadBitmapFromBytes(byte[] bytes)
+        {
+            using var ms = new MemoryStream(bytes);
+            var image = new BitmapImage();
+            image.BeginInit();
+            image.StreamSource = ms;
+            image.CacheOption = BitmapCacheOption.OnLoad;
+            image.EndInit();
+            image.Freeze();
+            return image;
+        }
+
+        private static BitmapImage LoadBitmapFromFile(string path) => LoadBitmapFromBytes(File.ReadAllBytes(path));
 
         /// <summary>
         /// Opens the picker in management mode when CanManageOrderTransferProof allows it. The

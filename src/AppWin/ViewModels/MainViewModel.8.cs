@@ -33,6 +33,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Threading.Tasks;
 using System.Windows.Threading;
+using Table = System.Windows.Documents.Table;
 
 namespace AppWin.ViewModels;
 

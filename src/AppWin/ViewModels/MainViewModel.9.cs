@@ -24,14 +24,6 @@ namespace AppWin.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    // Auth/UI state
-    [ObservableProperty] private bool isNavCollapsed;
-    [ObservableProperty] private string username;
-    [ObservableProperty] private string password;
-    [ObservableProperty] private bool isAuthenticated;
-    [ObservableProperty] private string currentUser;
-    [ObservableProperty] private string currentUserName;
-
     /// <summary>
     /// Turns the staff form into a request: blank optional text fields become null rather than
     /// empty strings, and an empty role level falls back to "staff". roleIds is left null, so only
