@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace AppWin;
+
+public partial class App : Application
+{
+}

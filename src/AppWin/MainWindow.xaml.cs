@@ -1,0 +1,13 @@
+using System.Windows;
+using AppWin.ViewModels;
+
+namespace AppWin;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+        DataContext = new MainViewModel();
+    }
+}
