@@ -1,3 +1,9 @@
+/*
+ * Code-behind of the main window, only for what WPF cannot bind: it sets the view model, passes the
+ * PasswordBox values to it (login, change password, staff account; the staff one is cleared when the
+ * view model resets its form) and shows the login notice HTML in the WebBrowser whenever it changes.
+ */
+using System.ComponentModel;
 using System.Windows;
 using AppWin.ViewModels;
 
@@ -9,5 +15,37 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         DataContext = new MainViewModel();
+        ViewModel.UserFormResetRequested += () => UserPasswordBox.Clear();
+        ViewModel.PropertyChanged += OnViewModelPropertyChanged;
+        ShowLoginHtml();
     }
+
+    private MainViewModel ViewModel => (MainViewModel)DataContext;
+
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(MainViewModel.LoginHtml))
+            ShowLoginHtml();
+    }
+
+    private void ShowLoginHtml()
+    {
+        if (!string.IsNullOrWhiteSpace(ViewModel.LoginHtml))
+            LoginHtmlBrowser.NavigateToString(ViewModel.LoginHtml);
+    }
+
+    private void OnLoginPasswordChanged(object sender, RoutedEventArgs e) =>
+        ViewModel.Password = LoginPasswordBox.Password;
+
+    private void OnCurrentPasswordChanged(object sender, RoutedEventArgs e) =>
+        ViewModel.CurrentPasswordInput = CurrentPasswordBox.Password;
+
+    private void OnNewPasswordChanged(object sender, RoutedEventArgs e) =>
+        ViewModel.NewPasswordInput = NewPasswordBox.Password;
+
+    private void OnConfirmPasswordChanged(object sender, RoutedEventArgs e) =>
+        ViewModel.ConfirmPasswordInput = ConfirmPasswordBox.Password;
+
+    private void OnUserPasswordChanged(object sender, RoutedEventArgs e) =>
+        ViewModel.UserPassword = UserPasswordBox.Password;
 }
