@@ -1,7 +1,8 @@
 /*
  * Code-behind of the main window, only for what WPF cannot bind: it sets the view model, passes the
- * PasswordBox values to it (login, change password, staff account; the staff one is cleared when the
- * view model resets its form) and shows the login notice HTML in the WebBrowser whenever it changes.
+ * PasswordBox values to it (login, change password, staff account; the staff one is cleared when
+ * the view model resets its form, the change-password ones when its dialog opens or closes) and
+ * shows the login notice HTML in the WebBrowser whenever it changes.
  */
 using System.ComponentModel;
 using System.Windows;
@@ -26,6 +27,13 @@ public partial class MainWindow : Window
     {
         if (e.PropertyName == nameof(MainViewModel.LoginHtml))
             ShowLoginHtml();
+        // The view model clears the three inputs when the dialog opens or closes; the boxes follow.
+        if (e.PropertyName == nameof(MainViewModel.IsChangePasswordOpen))
+        {
+            CurrentPasswordBox.Clear();
+            NewPasswordBox.Clear();
+            ConfirmPasswordBox.Clear();
+        }
     }
 
     private void ShowLoginHtml()

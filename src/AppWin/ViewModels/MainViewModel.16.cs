@@ -74,7 +74,16 @@ public partial class MainViewModel : ObservableObject
             _ = ReloadOrderBranchContextAsync();
     }
 
-    partial void OnOrderFormTableChanged(Table? value) => OrderFormTableId = value?.table_id;
+    /// <summary>
+    /// A table picked in the form sets its id. Clearing the table (the open methods do, and so does
+    /// the list when its tables are replaced) keeps the id, so LoadOrderTablesAsync can still pick
+    /// the previous choice.
+    /// </summary>
+    partial void OnOrderFormTableChanged(Table? value)
+    {
+        if (value != null)
+            OrderFormTableId = value.table_id;
+    }
 
     partial void OnOrderFormTableIdChanged(int? value) => UpdateOrderCartSummary();
 
