@@ -53,7 +53,7 @@ public class ApiClient
 
         _http = new HttpClient
         {
-            BaseAddress = new Uri(BaseApi)
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("APPWIN_API_URL") ?? BaseApi)
         };
     }
 
@@ -539,7 +539,7 @@ public class ApiClient
     public string BuildTransferProofViewUrl(string? fileName)
     {
         if (string.IsNullOrWhiteSpace(fileName)) return string.Empty;
-        return FileViewBase + Uri.EscapeDataString(fileName.Trim());
+        return (Environment.GetEnvironmentVariable("APPWIN_FILES_URL") ?? FileViewBase) + Uri.EscapeDataString(fileName.Trim());
     }
 
     /// <summary>
