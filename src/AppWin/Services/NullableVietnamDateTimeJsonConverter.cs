@@ -1,5 +1,6 @@
 /*
- * The nullable form of VietnamDateTimeJsonConverter: a JSON null reads and writes as null.
+ * The nullable form of VietnamDateTimeJsonConverter. The serializer reads and writes a JSON null
+ * itself, so only real times reach this converter.
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -10,18 +11,9 @@ public class NullableVietnamDateTimeJsonConverter : JsonConverter<DateTime?>
 {
     private readonly VietnamDateTimeJsonConverter inner = new();
 
-    public override DateTime? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-    {
-        if (reader.TokenType == JsonTokenType.Null)
-            return null;
-        return inner.Read(ref reader, typeof(DateTime), options);
-    }
+    public override DateTime? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) =>
+        inner.Read(ref reader, typeof(DateTime), options);
 
-    public override void Write(Utf8JsonWriter writer, DateTime? value, JsonSerializerOptions options)
-    {
-        if (value is null)
-            writer.WriteNullValue();
-        else
-            inner.Write(writer, value.Value, options);
-    }
+    public override void Write(Utf8JsonWriter writer, DateTime? value, JsonSerializerOptions options) =>
+        inner.Write(writer, value.GetValueOrDefault(), options);
 }

@@ -187,8 +187,7 @@ namespace AppWin.ViewModels
                 chooseFileButton = chooseFileButton,
                 forPayment = forPayment,
                 actionButton = actionButton,
-                dialog = dialog,
-                dialogResult = new TransferProofDialogResult { Cancelled = true }
+                dialog = dialog
             };
             clearButton.Click += state.OnClearClick;
             previewImage.MouseLeftButtonUp += state.OnPreviewMouseUp;
@@ -241,7 +240,7 @@ namespace AppWin.ViewModels
 
             dialog.Content = content;
             // Blocks until a handler sets DialogResult or the window is closed; a window closed
-            // any other way keeps the cancelled result set above.
+            // any other way leaves no result, which counts as cancelled.
             dialog.ShowDialog();
 
             return state.dialogResult ?? new TransferProofDialogResult { Cancelled = true };
