@@ -38,8 +38,10 @@ public partial class MainWindow : Window
 
     private void ShowLoginHtml()
     {
+        // NavigateToString hands the page over as UTF-8, so the page declares it for the Vietnamese text.
         if (!string.IsNullOrWhiteSpace(ViewModel.LoginHtml))
-            LoginHtmlBrowser.NavigateToString(ViewModel.LoginHtml);
+            LoginHtmlBrowser.NavigateToString(
+                "<meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\">" + ViewModel.LoginHtml);
     }
 
     private void OnLoginPasswordChanged(object sender, RoutedEventArgs e) =>
