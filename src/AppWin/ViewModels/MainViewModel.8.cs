@@ -698,8 +698,8 @@ public partial class MainViewModel : ObservableObject
         var config = PrinterConfigService.Load();
         InvoicePrinterName = config.InvoicePrinter;
         KitchenPrinterName = config.KitchenPrinter;
-        BankName = config.BankName ?? string.Empty;
         BankBin = config.BankBin ?? string.Empty;
+        BankName = config.BankName ?? string.Empty;
         BankAccountNumber = config.BankAccountNumber ?? string.Empty;
         BankAccountName = config.BankAccountName ?? string.Empty;
         BankNoteTemplate = string.IsNullOrWhiteSpace(config.PaymentNoteTemplate)
