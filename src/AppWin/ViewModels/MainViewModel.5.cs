@@ -3,8 +3,8 @@
  * paged order list and the order-entry pickers. Each loader checks sign-in and that its tab is
  * shown, calls the API service, and swaps in a new ObservableCollection rather than editing the
  * old one. Failures are caught, the affected lists are emptied or reset to default choices, and a
- * toast shows the message. The category tab loader and the order-entry category loader both write
- * Categories, so the last one to run decides its contents. Order paging keeps its position in
+ * toast shows the message. The order-entry category loader fills only its own choices and leaves
+ * Categories to the category tab. Order paging keeps its position in
  * ordersCurrentPage and HasMoreOrders between calls.
  */
 using AppWin.Models;
@@ -519,15 +519,13 @@ public partial class MainViewModel : ObservableObject
         if (!IsAuthenticated) return;
         try
         {
-            // Only active categories of the order form's branch are requested, and they replace
-            // the shared Categories list.
+            // Only active categories of the order form's branch are requested.
             var categories = await _api.GetCategoriesAsync(OrderFormBranchId, "active");
-            Categories = new ObservableCollection<AppWin.Models.Category>(categories);
             OrderCategoryChoices = new ObservableCollection<SelectionItem<int>>
             {
                 new(0, "Tất cả")
             };
-            foreach (var c in Categories)
+            foreach (var c in categories)
                 OrderCategoryChoices.Add(new SelectionItem<int>(c.category_id, c.name ?? c.category_id.ToString()));
 
             // A category filter that is not among the new choices resets to the catch-all id 0.
