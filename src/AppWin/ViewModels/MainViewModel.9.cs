@@ -483,14 +483,14 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// A category is filled in only when none is already chosen. It comes from the first entry of
-    /// the filtered Categories list, or null if that list is empty.
+    /// ProductCategoryOptions, the product branch's list the modal shows, or null if it is empty.
     /// </summary>
     private void OpenProductCreate()
     {
         EditingProduct = null;
         if (!ProductFormCategoryId.HasValue || ProductFormCategoryId == 0)
         {
-            ProductFormCategoryId = Categories.FirstOrDefault()?.category_id;
+            ProductFormCategoryId = ProductCategoryOptions.FirstOrDefault()?.category_id;
         }
         IsProductModalOpen = true;
     }
@@ -511,7 +511,7 @@ public partial class MainViewModel : ObservableObject
     /// <summary>
     /// Removes commas, dots, spaces and the đồng signs, then parses with invariant culture, so
     /// "25.000 ₫" gives 25000. Because both separators are removed, no fractional part survives.
-    /// Blank or unparseable input yields 0 instead of an error.
+    /// Blank input yields 0; unparseable input throws a FormatException.
     /// </summary>
     private decimal ParseCurrency(string? value)
     {
@@ -520,7 +520,7 @@ public partial class MainViewModel : ObservableObject
         {
             return result;
         }
-        return 0m;
+        throw new FormatException();
     }
 
     /// <summary>
