@@ -235,7 +235,7 @@ public partial class MainViewModel : ObservableObject
             using var generator = new QRCodeGenerator();
             using var data = generator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.M);
             var pngCode = new PngByteQRCode(data);
-            var bytes = pngCode.GetGraphic(OrdersPageSize, drawQuietZones: true);
+            var bytes = pngCode.GetGraphic(QrPixelsPerModule, drawQuietZones: true);
 
             using var ms = new MemoryStream(bytes);
             var image = new BitmapImage();

@@ -27,6 +27,7 @@ public partial class MainViewModel : ObservableObject
     private const string MomoBankBin = "970454";
     private const int NoteSuggestionLimit = 30;
     private const int OrdersPageSize = 20;
+    private const int QrPixelsPerModule = 20;
     private const string AppTitleText = "G-Bill: Phần mềm bán hàng tính tiền";
 
     /// <summary>
