@@ -188,14 +188,23 @@ namespace AppWin.ViewModels
 
             /// <summary>
             /// Passes the snapshot's view_url and file_name, or null where missing. A null or empty
-            /// byte array gives no image.
+            /// byte array gives no image; so does a failed download or bytes that are no image,
+            /// after an error toast.
             /// </summary>
             internal async Task<BitmapImage?> LoadUploadedProofAsync()
             {
-                var bytes = await owner._api.GetTransferProofBytesAsync(
-                    owner.EditingOrder?.snapshot?.transfer_proof?.view_url,
-                    owner.EditingOrder?.snapshot?.transfer_proof?.file_name);
-                return bytes == null || bytes.Length == 0 ? null : LoadBitmapFromBytes(bytes);
+                try
+                {
+                    var bytes = await owner._api.GetTransferProofBytesAsync(
+                        owner.EditingOrder?.snapshot?.transfer_proof?.view_url,
+                        owner.EditingOrder?.snapshot?.transfer_proof?.file_name);
+                    return bytes == null || bytes.Length == 0 ? null : LoadBitmapFromBytes(bytes);
+                }
+                catch (Exception ex)
+                {
+                    owner.ShowToast("Không thể tải ảnh chuyển khoản: " + ex.Message, true);
+                    return null;
+                }
             }
 
             /// <summary>
