@@ -374,7 +374,7 @@ namespace AppWin.ViewModels
                     return false;
                 }
 
-                var queue = ResolvePrintQueue(printerName);
+                using var queue = ResolvePrintQueue(printerName);
                 if (queue == null)
                 {
                     ShowToast($"Không tìm thấy máy in: {printerName}", true);
@@ -410,13 +410,18 @@ namespace AppWin.ViewModels
 
         /// <summary>
         /// Exact name match against the queues from LocalPrintServer.GetPrintQueues(), ignoring
-        /// case. Returns null when no queue matches.
+        /// case. Returns null when no queue matches. The other queues are disposed here; the caller
+        /// disposes the one returned.
         /// </summary>
         private static PrintQueue ResolvePrintQueue(string printerName)
         {
             var printServer = new LocalPrintServer();
-            return printServer.GetPrintQueues()
+            var queues = printServer.GetPrintQueues().ToList();
+            var match = queues
                 .FirstOrDefault(q => string.Equals(q.Name, printerName, StringComparison.OrdinalIgnoreCase));
+            foreach (var q in queues.Where(q => q != match))
+                q.Dispose();
+            return match;
         }
 
         /// <summary>
