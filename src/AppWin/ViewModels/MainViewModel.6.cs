@@ -476,7 +476,7 @@ namespace AppWin.ViewModels
                     return;
                 if (paymentMethod == "bank_transfer")
                 {
-                    // Bank transfer also opens the proof picker with upload required; cancelling
+                    // Bank transfer also opens the proof picker in payment mode; cancelling
                     // it aborts, and its result decides whether the yes/no confirmation below is
                     // still shown.
                     var transferResult = await ShowTransferProofPickerAsync(forPayment: true);
