@@ -306,8 +306,8 @@ namespace AppWin.ViewModels
                     // both names refreshes bindings that depend on it.
                     owner.EditingOrder.snapshot ??= new OrderSnapshot();
                     owner.EditingOrder.snapshot.transfer_proof = null;
-                    owner.OnPropertyChanged("HasOrderTransferProof");
-                    owner.OnPropertyChanged("OrderTransferProofActionLabel");
+                    owner.OnPropertyChanged(nameof(HasOrderTransferProof));
+                    owner.OnPropertyChanged(nameof(OrderTransferProofActionLabel));
                     UpdatePreview(null, false, false);
                     owner.ShowToast("Đã xóa ảnh chuyển khoản", false);
                 }
@@ -443,11 +443,11 @@ namespace AppWin.ViewModels
                     owner.EditingOrder.snapshot ??= new OrderSnapshot();
                     owner.EditingOrder.snapshot.payment_method = "bank_transfer";
                     owner.EditingOrder.snapshot.transfer_proof = uploaded;
-                    owner.OnPropertyChanged("ShowOrderPaymentMethod");
-                    owner.OnPropertyChanged("OrderPaymentMethodLabel");
-                    owner.OnPropertyChanged("CanManageOrderTransferProof");
-                    owner.OnPropertyChanged("HasOrderTransferProof");
-                    owner.OnPropertyChanged("OrderTransferProofActionLabel");
+                    owner.OnPropertyChanged(nameof(ShowOrderPaymentMethod));
+                    owner.OnPropertyChanged(nameof(OrderPaymentMethodLabel));
+                    owner.OnPropertyChanged(nameof(CanManageOrderTransferProof));
+                    owner.OnPropertyChanged(nameof(HasOrderTransferProof));
+                    owner.OnPropertyChanged(nameof(OrderTransferProofActionLabel));
                     owner.ShowToast("Đã cập nhật ảnh chuyển khoản", false);
                     // After a successful replace, the dialog and the order form both close.
                     // EditingOrder is cleared, and the first page of orders reloads from the

@@ -296,7 +296,7 @@ namespace AppWin.ViewModels
         /// </summary>
         private void OrderCartItemChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName is "Quantity" or nameof(OrderCartItem.IsGift))
+            if (e.PropertyName is nameof(OrderCartItem.Quantity) or nameof(OrderCartItem.IsGift))
                 UpdateOrderCartSummary();
             else if (e.PropertyName == nameof(OrderCartItem.Note))
             {
