@@ -217,13 +217,13 @@ public class ApiClient
             status = payload.status
         };
 
-        using var savePayload = payload.table_id > 0
+        using var request = payload.table_id > 0
             ? new HttpRequestMessage(HttpMethod.Put, "api/biz/tables")
             : new HttpRequestMessage(HttpMethod.Post, "api/biz/tables");
-        savePayload.Content = JsonContent.Create(body, options: _jsonOptions);
-        AddBranchHeader(savePayload, branchId ?? payload.branch_id);
+        request.Content = JsonContent.Create(body, options: _jsonOptions);
+        AddBranchHeader(request, branchId ?? payload.branch_id);
 
-        var res = await _http.SendAsync(savePayload);
+        var res = await _http.SendAsync(request);
         res.EnsureSuccessStatusCode();
         return await res.Content.ReadFromJsonAsync<Table>(_jsonOptions);
     }

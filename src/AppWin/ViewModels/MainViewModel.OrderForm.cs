@@ -61,17 +61,17 @@ namespace AppWin.ViewModels
                 var today = DateTime.Today;
                 // The window runs from local midnight to the last tick of today, and both ends are
                 // sent as UTC round-trip ("o") strings.
-                var tomorrow = today.AddDays(1).AddTicks(-1);
+                var endOfToday = today.AddDays(1).AddTicks(-1);
                 var filter = new OrderFilter
                 {
                     branchId = branchId,
                     tableId = 0,
                     startDate = today.ToUniversalTime().ToString("o"),
-                    endDate = tomorrow.ToUniversalTime().ToString("o")
+                    endDate = endOfToday.ToUniversalTime().ToString("o")
                 };
 
-                var activeOrders = await _api.GetOrdersAsync(filter);
-                var orders = activeOrders.data ?? new List<Order>();
+                var response = await _api.GetOrdersAsync(filter);
+                var orders = response.data ?? new List<Order>();
 
                 // Keeps active orders only, drops the excluded order and any id of zero or below;
                 // the HashSet also collapses duplicates, so two active orders on table 4 give one
@@ -256,9 +256,9 @@ namespace AppWin.ViewModels
         /// </summary>
         private int? GetDefaultFormBranchId()
         {
-            var list = Branches.FirstOrDefault()?.branch_id ?? 0;
-            if (list > 0)
-                return list;
+            var firstBranchId = Branches.FirstOrDefault()?.branch_id ?? 0;
+            if (firstBranchId > 0)
+                return firstBranchId;
 
             var selectedBranchId = SelectedBranch?.branch_id ?? 0;
             return selectedBranchId > 0 ? selectedBranchId : null;

@@ -34,8 +34,8 @@ public partial class MainViewModel : ObservableObject
             // The branch comes from the product's category: the loaded product's category_id, else
             // the form's category, else GetEffectiveProductBranchId. For example, product 7 in
             // category 3 with branch_id 2 is deleted with branch 2.
-            var payload = Products.FirstOrDefault(p => p.product_id == ProductFormId.Value);
-            var sourceCategory = allCategories.FirstOrDefault(c => c.category_id == (payload?.category_id ?? ProductFormCategoryId ?? 0));
+            var product = Products.FirstOrDefault(p => p.product_id == ProductFormId.Value);
+            var sourceCategory = allCategories.FirstOrDefault(c => c.category_id == (product?.category_id ?? ProductFormCategoryId ?? 0));
             var sourceBranchId = sourceCategory?.branch_id ?? GetEffectiveProductBranchId();
             await _api.DeleteProductAsync(ProductFormId.Value, sourceBranchId);
             ShowToast("Đã xóa hàng hóa");
@@ -171,7 +171,7 @@ public partial class MainViewModel : ObservableObject
 
         try
         {
-            var allTables = await _api.GetTablesAsync(OrderFormBranchId.Value);
+            var branchTables = await _api.GetTablesAsync(OrderFormBranchId.Value);
             var currentOrderId = IsEditingOrder ? EditingOrder?.order_id : null;
             var activeTableIds = await GetActiveOrderTableIdsAsync(OrderFormBranchId.Value, currentOrderId);
             // Two awaits have passed by this point. If a newer call started meanwhile, this result
@@ -187,20 +187,18 @@ public partial class MainViewModel : ObservableObject
             // Keeps active tables that no other active order occupies. The order being edited is
             // excluded from that lookup through currentOrderId, and the list is sorted by name,
             // ignoring case.
-            var baseTableList = allTables
+            var tableList = branchTables
                 .Where(t => IsTableActive(t))
                 .Where(t => !activeTableIds.Contains(t.table_id))
                 .OrderBy(t => t.name ?? string.Empty, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
-
-            var tableList = baseTableList.ToList();
 
             // When editing, the order's own table stays selectable even if it was filtered out. If
             // the API no longer returns it, a placeholder is built from the order's table_name or
             // the id.
             if (allowSelected && currentTableId.HasValue && !tableList.Any(t => t.table_id == currentTableId.Value))
             {
-                var current = allTables.FirstOrDefault(t => t.table_id == currentTableId.Value) ?? new Table
+                var current = branchTables.FirstOrDefault(t => t.table_id == currentTableId.Value) ?? new Table
                 {
                     table_id = currentTableId.Value,
                     branch_id = OrderFormBranchId.Value,

@@ -483,8 +483,8 @@ namespace AppWin.ViewModels
                 body.Rows.Add(BuildInfoRow("Ngày:", DateTime.Now.ToString("dd/MM/yyyy")));
                 // table_name wins. Without it, table_id −1 prints "Mua về" and any other id prints
                 // as a number.
-                var bangText = string.IsNullOrWhiteSpace(order.table_name) ? (order.table_id == -1 ? "Mua về" : order.table_id.ToString()) : order.table_name;
-                body.Rows.Add(BuildInfoRow("Bàn:", bangText));
+                var tableText = string.IsNullOrWhiteSpace(order.table_name) ? (order.table_id == -1 ? "Mua về" : order.table_id.ToString()) : order.table_name;
+                body.Rows.Add(BuildInfoRow("Bàn:", tableText));
                 body.Rows.Add(BuildInfoRow("Giảm giá:", $"{discountPercent}%"));
                 body.Rows.Add(BuildInfoRow("Giờ vào:", arrival.ToString("dd/MM/yyyy HH:mm")));
                 body.Rows.Add(BuildInfoRow("Giờ ra:", departure.ToString("dd/MM/yyyy HH:mm")));
