@@ -587,8 +587,7 @@ public class ApiClient
         AddBranchHeader(request, branchId);
         var response = await _http.SendAsync(request);
         await EnsureSuccessWithApiMessageAsync(response);
-        var order = await response.Content.ReadFromJsonAsync<Order>(_jsonOptions);
-        return order;
+        return await response.Content.ReadFromJsonAsync<Order>(_jsonOptions);
     }
     /// <summary>
     /// Needs no token beforehand. A rejected login throws the server's message, and a token is

@@ -395,8 +395,7 @@ public partial class MainViewModel : ObservableObject
         {
             // A positive summary orderCount overrides the response total; otherwise the response
             // total is used.
-            var summaryTotal = response.summary.orderCount > 0 ? response.summary.orderCount : response.total;
-            OrdersTotal = summaryTotal;
+            OrdersTotal = response.summary.orderCount > 0 ? response.summary.orderCount : response.total;
             var summaryActive = response.summary.activeCount;
             var summaryPaid = response.summary.paidCount;
             var summaryCanceled = response.summary.canceledCount;

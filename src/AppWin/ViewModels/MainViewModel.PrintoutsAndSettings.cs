@@ -559,12 +559,10 @@ public partial class MainViewModel : ObservableObject
         };
         canvas.Children.Add(line);
 
-        var container = new BlockUIContainer(canvas)
+        return new BlockUIContainer(canvas)
         {
             Margin = new Thickness(0, 4, 0, 4)
         };
-
-        return container;
     }
 
     /// <summary>

@@ -609,13 +609,11 @@ namespace AppWin.ViewModels
                 FontSize = 12
             };
             if (weight.HasValue) p.FontWeight = weight.Value;
-            var cell = new TableCell(p)
+            return new TableCell(p)
             {
                 BorderThickness = new Thickness(0),
                 Padding = new Thickness(2, 1, 2, 1)
             };
-
-            return cell;
         }
 
         /// <summary>
