@@ -25,7 +25,7 @@ public partial class MainViewModel : ObservableObject
     /// Deletes the product being edited. A null or 0 ProductFormId means the form holds a new,
     /// unsaved product, so nothing is deleted.
     /// </summary>
-    private async Task ExecuteDeleteProductAsync()
+    private async Task DeleteProductAsync()
     {
         if (!IsAuthenticated || ProductFormId is null or 0) return;
 
@@ -55,7 +55,7 @@ public partial class MainViewModel : ObservableObject
     /// Checks run in a fixed order: category, name, sale price, cost price, parsing, then the
     /// ranges. The first failing check shows its message and stops, so nothing is sent.
     /// </summary>
-    private async Task ExecuteSaveProductAsync()
+    private async Task SaveProductAsync()
     {
         if (!IsAuthenticated || !ShowProductsTab) return;
 

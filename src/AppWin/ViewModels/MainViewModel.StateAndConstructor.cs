@@ -363,9 +363,9 @@ namespace AppWin.ViewModels
             DeleteBranchCommand = new AsyncRelayCommand(DeleteBranchAsync);
             DeleteTableCommand = new AsyncRelayCommand(DeleteTableAsync);
             DeleteCategoryCommand = new AsyncRelayCommand(DeleteCategoryAsync);
-            SaveProductCommand = new AsyncRelayCommand(ExecuteSaveProductAsync);
+            SaveProductCommand = new AsyncRelayCommand(SaveProductAsync);
             NewProductCommand = new RelayCommand(() => SetProductForm(null));
-            DeleteProductCommand = new AsyncRelayCommand(ExecuteDeleteProductAsync);
+            DeleteProductCommand = new AsyncRelayCommand(DeleteProductAsync);
             OpenProductCreateCommand = new RelayCommand(OpenProductCreate);
             OpenProductEditCommand = new RelayCommand<Product>(OpenProductEdit);
             CloseProductModalCommand = new RelayCommand(CloseProductModal);
