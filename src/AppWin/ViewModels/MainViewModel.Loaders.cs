@@ -100,7 +100,7 @@ public partial class MainViewModel : ObservableObject
 
                 ReportMonthlyRows = new ObservableCollection<MonthlySalesRow>(monthly);
             }
-            else // report-products
+            else // report-items
             {
                 // Orders with no snapshot or no items contribute nothing, so item totals can be
                 // lower than ReportTotalRevenue.
